@@ -22,7 +22,7 @@ while ((line = Console.ReadLine()) != null)
 	{
 		Run(words);
 	}
-	catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is InvalidOperationException)
+	catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is InvalidOperationException || e is InvalidCastException)
 	{
 		Console.WriteLine("  cannot: " + e.Message);
 	}

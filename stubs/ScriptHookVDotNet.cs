@@ -168,8 +168,8 @@ namespace GTA
 		public bool IsRagdoll { get => isRagdoll; internal set => Change(ref isRagdoll, value, value ? "ragdolls" : "gets up"); }
 		public bool AnklesBound { get => anklesBound; internal set => Change(ref anklesBound, value, value ? "has its ankles bound" : "has its ankles freed"); }
 		public bool HandsCuffed { get => handsCuffed; internal set => Change(ref handsCuffed, value, value ? "has its hands cuffed" : "has its hands freed"); }
-		/// <summary>What the ped is doing: "dictionary/animation", "fleeing from ...", or null for nothing.</summary>
-		public string Activity { get => activity; internal set => Change(ref activity, value, value == null ? "stops what it is doing" : value.StartsWith("fleeing") ? value : "plays " + value); }
+		/// <summary>What the ped is doing: "dictionary/animation", "flees from ...", or null for nothing.</summary>
+		public string Activity { get => activity; internal set => Change(ref activity, value, value == null ? "stops what it is doing" : value.StartsWith("flees") ? value : "plays " + value); }
 		public WeaponCollection Weapons { get; }
 		public Tasks Task { get; }
 		public Euphoria Euphoria { get; }
@@ -232,7 +232,7 @@ namespace GTA
 			ped.Activity = null;
 			ped.IsRagdoll = false;
 		}
-		public void FleeFrom(Ped fleeFrom) => ped.Activity = "fleeing from " + fleeFrom;
+		public void FleeFrom(Ped fleeFrom) => ped.Activity = "flees from " + fleeFrom;
 		public void PlayAnimation(string animDict, string animName, float speed, int duration, bool lastAnimation, float playbackRate)
 		{
 			ped.Activity = animDict + "/" + animName;
@@ -241,7 +241,8 @@ namespace GTA
 
 	public sealed class Rope
 	{
-		public Rope() { Handle = ++World.LastHandle; }
+		static int lastHandle;
+		public Rope() { Handle = ++lastHandle; }
 		public int Handle { get; }
 		public Entity EntityA { get; private set; }
 		public Entity EntityB { get; private set; }
