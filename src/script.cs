@@ -214,6 +214,9 @@ namespace Lasso
 								hogtiedPedsToVehicleRopes.Add(carryRope);
 								hogtiedPedsToVehiclePeds.Add(victim);
 								isLassoing = false;
+								// One vehicle is enough: with the same Enter still pressed, a second
+								// vehicle in reach would tie the victim again.
+								break;
 							}
 						}
 					}
