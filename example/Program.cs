@@ -49,7 +49,8 @@ void Run(string[] words)
 		case "press enter": Game.Press(GTA.Control.Enter); break;
 		case "press jump": Game.Press(GTA.Control.Jump); break;
 		case var c when c.StartsWith("tick"):
-			for (int i = 0; i < (words.Length > 1 ? int.Parse(words[1]) : 1); i++)
+			int frames = words.Length > 1 ? int.Parse(words[1]) : 1;
+			for (int i = 0; i < frames; i++)
 			{
 				script.RunFrame();
 			}

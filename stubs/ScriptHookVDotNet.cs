@@ -168,8 +168,8 @@ namespace GTA
 		public bool IsRagdoll { get => isRagdoll; internal set => Change(ref isRagdoll, value, value ? "ragdolls" : "gets up"); }
 		public bool AnklesBound { get => anklesBound; internal set => Change(ref anklesBound, value, value ? "has its ankles bound" : "has its ankles freed"); }
 		public bool HandsCuffed { get => handsCuffed; internal set => Change(ref handsCuffed, value, value ? "has its hands cuffed" : "has its hands freed"); }
-		/// <summary>What the ped is doing: "dictionary/animation", "flees from ...", or null for nothing.</summary>
-		public string Activity { get => activity; internal set => Change(ref activity, value, value == null ? "stops what it is doing" : value.StartsWith("flees") ? value : "plays " + value); }
+		/// <summary>What the ped is doing: "plays dictionary/animation", "flees from ...", or null for nothing.</summary>
+		public string Activity { get => activity; internal set => Change(ref activity, value, value ?? "stops what it is doing"); }
 		public WeaponCollection Weapons { get; }
 		public Tasks Task { get; }
 		public Euphoria Euphoria { get; }
@@ -235,7 +235,7 @@ namespace GTA
 		public void FleeFrom(Ped fleeFrom) => ped.Activity = "flees from " + fleeFrom;
 		public void PlayAnimation(string animDict, string animName, float speed, int duration, bool lastAnimation, float playbackRate)
 		{
-			ped.Activity = animDict + "/" + animName;
+			ped.Activity = $"plays {animDict}/{animName}";
 		}
 	}
 
@@ -407,7 +407,7 @@ namespace GTA.Native
 					}
 					break;
 				case Hash.HAS_ANIM_DICT_LOADED: result = loadedAnimDicts.Contains((string)a[0]); break;
-				case Hash.TASK_PLAY_ANIM: ((Ped)a[0]).Activity = a[1] + "/" + a[2]; break;
+				case Hash.TASK_PLAY_ANIM: ((Ped)a[0]).Activity = $"plays {a[1]}/{a[2]}"; break;
 				case Hash.SET_ENABLE_BOUND_ANKLES: ((Ped)a[0]).AnklesBound = (bool)a[1]; break;
 				case Hash.SET_ENABLE_HANDCUFFS: ((Ped)a[0]).HandsCuffed = (bool)a[1]; break;
 				case Hash.GET_PLAYER_TARGET_ENTITY:
