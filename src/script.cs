@@ -177,7 +177,7 @@ namespace Lasso
 				victim.Euphoria.PointGun.RightHandTarget = Game.Player.Character.GetBoneCoord(Bone.SKEL_Head);
 				victim.Euphoria.PointGun.Start();
 				// The lasso ends when the player stops targeting, the victim dies or the victim is
-				// no longer ragdolling.
+				// no longer ragdolling, and the released victim is offered nothing more this frame.
 				if(!Game.Player.IsTargettingAnything || victim.IsDead || !victim.IsRagdoll)
 				{
 					rope.Delete();
@@ -185,14 +185,15 @@ namespace Lasso
 					Wait(50);
 					victim.Euphoria.StopAllBehaviours.Stop();
 					isLassoing = false;
+					return;
 				}
-				// Vehicles are fetched within 5000 units, but the code below only acts on ones
-				// within 5 units of the player.
+				// Vehicles are fetched within 5000 units, and the code below tells apart those
+				// within 5 units of the player from those farther away.
 				Vehicle[] localVehicle = World.GetNearbyVehicles(Game.Player.Character, 5000.0f);
 				for(int i = 0; i < localVehicle.Length; i++)
 				{
 					// Tying to a vehicle needs the victim more than 2 units away, while hogtie or
-					// hang needs them within 2 units and no vehicle within 5. The two prompts
+					// hang needs them within 2 units and this vehicle farther than 5. The two prompts
 					// therefore never show for the same vehicle.
 					if(Game.Player.Character.Position.DistanceTo(localVehicle[i].Position) <= 5.0f && Game.Player.Character.Position.DistanceTo(victim.Position) > 2.0f)
 					{
