@@ -343,10 +343,8 @@ namespace Lasso
 		public static Ped GetPlayerMeleeTarget(this Player player)
 		{
 			OutputArgument arg = new OutputArgument();
-			UInt64 player_id_hash = 0x13EDE1A5DBF797C9;
-			Function.Call<bool>((Hash)player_id_hash, new InputArgument[] { player, arg });
-			Ped entity = arg.GetResult<Ped>();
-			return entity;
+			Function.Call<bool>((Hash)0x13EDE1A5DBF797C9, player, arg);
+			return arg.GetResult<Ped>();
 		}
 	}
 }
