@@ -189,13 +189,13 @@ namespace Lasso
 				}
 				// Vehicles are fetched within 5000 units, and the code below tells apart those
 				// within 5 units of the player from those farther away.
-				Vehicle[] localVehicle = World.GetNearbyVehicles(Game.Player.Character, 5000.0f);
-				for(int i = 0; i < localVehicle.Length; i++)
+				Vehicle[] nearbyVehicles = World.GetNearbyVehicles(Game.Player.Character, 5000.0f);
+				for(int i = 0; i < nearbyVehicles.Length; i++)
 				{
 					// Tying to a vehicle needs the victim more than 2 units away, while hogtie or
 					// hang needs them within 2 units and this vehicle farther than 5. The two prompts
 					// therefore never show for the same vehicle.
-					if(Game.Player.Character.Position.DistanceTo(localVehicle[i].Position) <= 5.0f && Game.Player.Character.Position.DistanceTo(victim.Position) > 2.0f)
+					if(Game.Player.Character.Position.DistanceTo(nearbyVehicles[i].Position) <= 5.0f && Game.Player.Character.Position.DistanceTo(victim.Position) > 2.0f)
 					{
 						// At most 3 peds can be tied to vehicles at once.
 						if(hogtiedPedsToVehiclePeds.Count < 3)
@@ -207,12 +207,12 @@ namespace Lasso
 								rope.Delete();
 								// The rope runs from the vehicle origin to the victim's right
 								// foot, with its length set to that distance.
-								Rope carryRope = World.AddRope(RopeType.ThickRope, localVehicle[i].Position, new Vector3(0.0f, 0.0f, 5.0f), localVehicle[i].Position.DistanceTo(victim.GetBoneCoord(Bone.SKEL_R_Foot)), 0.0f, false);
-								carryRope.ActivatePhysics();
-								carryRope.AttachEntities(localVehicle[i], localVehicle[i].Position, victim, victim.GetBoneCoord(Bone.SKEL_R_Foot), localVehicle[i].Position.DistanceTo(victim.GetBoneCoord(Bone.SKEL_R_Foot)));
+								Rope vehicleRope = World.AddRope(RopeType.ThickRope, nearbyVehicles[i].Position, new Vector3(0.0f, 0.0f, 5.0f), nearbyVehicles[i].Position.DistanceTo(victim.GetBoneCoord(Bone.SKEL_R_Foot)), 0.0f, false);
+								vehicleRope.ActivatePhysics();
+								vehicleRope.AttachEntities(nearbyVehicles[i], nearbyVehicles[i].Position, victim, victim.GetBoneCoord(Bone.SKEL_R_Foot), nearbyVehicles[i].Position.DistanceTo(victim.GetBoneCoord(Bone.SKEL_R_Foot)));
 								victim.PlayAmbientSpeech("GENERIC_FRIGHTENED_HIGH", true);
 								Function.Call((Hash)0xC52E0F855C58FC2E, victim, true);
-								hogtiedPedsToVehicleRopes.Add(carryRope);
+								hogtiedPedsToVehicleRopes.Add(vehicleRope);
 								hogtiedPedsToVehiclePeds.Add(victim);
 								isLassoing = false;
 								// One vehicle is enough: with the same Enter still pressed, a second
@@ -221,7 +221,7 @@ namespace Lasso
 							}
 						}
 					}
-					else if(Game.Player.Character.Position.DistanceTo(localVehicle[i].Position) > 5.0f && Game.Player.Character.Position.DistanceTo(victim.Position) <= 2.0f)
+					else if(Game.Player.Character.Position.DistanceTo(nearbyVehicles[i].Position) > 5.0f && Game.Player.Character.Position.DistanceTo(victim.Position) <= 2.0f)
 					{
 						Game.DisableControlThisFrame(0, GTA.Control.Enter);
 						Game.DisableControlThisFrame(0, GTA.Control.Jump);
@@ -266,17 +266,17 @@ namespace Lasso
 							Function.Call((Hash)0xBC9AE166038A5CEC, victim, 8, 0, 0);
 							// A hidden, frozen prop 2 units above the victim acts as the fixed
 							// anchor for the neck rope.
-							Prop carryProp = World.CreateProp("prop_choc_ego", victim.Position + victim.UpVector * 2.0f, false, false);
-							carryProp.IsVisible = false;
-							carryProp.FreezePosition = true;
-							Rope carryRope = World.AddRope(RopeType.ThickRope, carryProp.Position, new Vector3(0.0f, 0.0f, 0.0f), carryProp.Position.DistanceTo(victim.GetBoneCoord(Bone.SKEL_Neck_1)), 0.0f, false);
-							carryRope.ActivatePhysics();
-							carryRope.AttachEntities(carryProp, carryProp.Position, victim, victim.GetBoneCoord(Bone.SKEL_Neck_1), carryProp.Position.DistanceTo(victim.GetBoneCoord(Bone.SKEL_Neck_1)));
+							Prop anchorProp = World.CreateProp("prop_choc_ego", victim.Position + victim.UpVector * 2.0f, false, false);
+							anchorProp.IsVisible = false;
+							anchorProp.FreezePosition = true;
+							Rope neckRope = World.AddRope(RopeType.ThickRope, anchorProp.Position, new Vector3(0.0f, 0.0f, 0.0f), anchorProp.Position.DistanceTo(victim.GetBoneCoord(Bone.SKEL_Neck_1)), 0.0f, false);
+							neckRope.ActivatePhysics();
+							neckRope.AttachEntities(anchorProp, anchorProp.Position, victim, victim.GetBoneCoord(Bone.SKEL_Neck_1), anchorProp.Position.DistanceTo(victim.GetBoneCoord(Bone.SKEL_Neck_1)));
 							// After 2000 ms the anchor and rope are removed and the victim is
 							// killed.
 							Wait(2000);
-							carryProp.Delete();
-							carryRope.Delete();
+							anchorProp.Delete();
+							neckRope.Delete();
 							victim.Kill();
 							isLassoing = false;
 						}
